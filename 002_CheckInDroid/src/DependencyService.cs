@@ -15,6 +15,8 @@ using System.IO;
 using Android.OS;
 using System.Globalization;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CheckIn.Droid.DependencyService))]
+
 namespace CheckIn.Droid
 {
     /// <summary>

@@ -23,12 +23,14 @@ namespace Plugin.Connectivity
 
     public class CrossConnectivity
     {
-        public static CrossConnectivity Current { get; } = new CrossConnectivity();
+        public static CrossConnectivity Current { get; private set; } = new CrossConnectivity();
 
         public bool IsConnected { get; private set; } = true;
 
         public event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged;
         public event EventHandler<ConnectivityTypeChangedEventArgs> ConnectivityTypeChanged;
+
+        internal static void Reset() => Current = new CrossConnectivity();
 
         /// <summary>The device's way in: its network changed.</summary>
         public void RaiseNetworkChanged()

@@ -1,5 +1,5 @@
 // Stand-in for ZXing.Net.Mobile and ZXing.Net.Mobile.Forms (not served by the registry): the camera is the device's;
-// what it reads comes in through Camera.Read (a ZXing.Result from ZXing.Net).
+// what it reads comes in as a ZXing.Result (from ZXing.Net) through Complete or RaiseScanResult.
 using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;
@@ -13,7 +13,9 @@ namespace ZXing.Mobile
 
         public bool UseCustomOverlay { get; set; }
 
-        public static void Initialize(object application) { }
+        public static void Initialize(global::Android.App.Application application)
+        {
+        }
 
         public Task<Result> Scan()
         {
@@ -25,11 +27,16 @@ namespace ZXing.Mobile
         public static bool Complete(Result result)
         {
             var waiting = Waiting;
-            if (waiting == null) return false;
+            if (waiting == null)
+            {
+                return false;
+            }
             Waiting = null;
             waiting.SetResult(result);
             return true;
         }
+
+        internal static void Reset() => Waiting = null;
     }
 }
 
@@ -45,10 +52,35 @@ namespace ZXing.Net.Mobile.Forms
         public bool IsAnalyzing { get; set; }
         public bool IsScanning { get; set; }
 
-        public void AutoFocus() { }
-        public void AutoFocus(int x, int y) { }
+        public void AutoFocus()
+        {
+        }
+
+        public void AutoFocus(int x, int y)
+        {
+        }
 
         /// <summary>The device's way in: the camera read a code.</summary>
         public void RaiseScanResult(Result result) => OnScanResult?.Invoke(result);
+    }
+}
+
+namespace ZXing.Net.Mobile.Forms.Android
+{
+    public static class Platform
+    {
+        public static void Init()
+        {
+        }
+    }
+}
+
+namespace ZXing.Net.Mobile.Android
+{
+    public static class PermissionsHandler
+    {
+        public static void OnRequestPermissionsResult(int requestCode, string[] permissions, global::Android.Content.PM.Permission[] grantResults)
+        {
+        }
     }
 }
