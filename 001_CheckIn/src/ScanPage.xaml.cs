@@ -1275,6 +1275,8 @@ namespace CheckIn
 
                             BarItem.SyncState = EnumSyncState.Pending;
                             BarItem.SyncImage = ImageSource.FromFile("state_pending.png");
+                            if (BarItem.Event == null)
+                                BarItem.Event = Session.SelectedEvent;
 
                             //Guest can only be add if there was no error at up there!
                             BarcodeItems.Insert(0, BarItem);
