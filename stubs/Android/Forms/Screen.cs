@@ -122,6 +122,8 @@ namespace Xamarin.Forms.Platform.Android
             {
                 ((IVisualElementController)shown).IsPlatformEnabled = true;
             }
+            // The page fills the screen, as its renderer lays it out.
+            page?.Layout(new Rectangle(Point.Zero, Device.Info.ScaledScreenSize));
             if (root != oldRoot)
             {
                 root?.SendAppearing();
