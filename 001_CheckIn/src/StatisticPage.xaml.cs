@@ -98,7 +98,7 @@ namespace CheckIn
           Stats.Add(guestVM.Canceled);
 
           // empty
-          guestVM.None.Title = guestVM.None.Name[Session.uiLangCode] ?? "";
+          guestVM.None.Title = guestVM.None.Name.ContainsKey(Session.uiLangCode) ? guestVM.None.Name[Session.uiLangCode] : "";
           if (string.IsNullOrWhiteSpace(guestVM.None.Title))
             guestVM.None.Title = guestVM.None.Name["de"].ToString();
           Stats.Add(guestVM.None);

@@ -29,15 +29,16 @@ namespace CheckInServer
         }
 
         /// <summary>
-        /// Starts the server on 127.0.0.1:port with fresh state from seed.json; stop it with StopAsync.
+        /// Starts the server on 127.0.0.1:port with fresh state from seed.json, or with the state of an earlier run
+        /// (its Store: the server comes back after an outage); stop it with StopAsync.
         /// The certificate is CHECKIN_PFX or /etc/checkin-server/server.pfx (no password).
         /// </summary>
-        public static WebApplication Start(int port)
+        public static WebApplication Start(int port, Store state = null)
         {
             var pfx = Environment.GetEnvironmentVariable("CHECKIN_PFX") ?? "/etc/checkin-server/server.pfx";
             if (!File.Exists(pfx))
                 throw new FileNotFoundException("HTTPS certificate missing; run: sudo bash stubs/setup.sh", pfx);
-            var store = Store.Load(Path.Combine(AppContext.BaseDirectory, "seed.json"));
+            var store = state ?? Store.Load(Path.Combine(AppContext.BaseDirectory, "seed.json"));
             var builder = WebApplication.CreateBuilder();
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, o => o.UseHttps(pfx, "")));

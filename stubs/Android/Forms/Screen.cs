@@ -122,13 +122,13 @@ namespace Xamarin.Forms.Platform.Android
             {
                 ((IVisualElementController)shown).IsPlatformEnabled = true;
             }
-            // The page fills the screen, as its renderer lays it out.
-            page?.Layout(new Rectangle(Point.Zero, Device.Info.ScaledScreenSize));
             if (root != oldRoot)
             {
                 root?.SendAppearing();
             }
             page?.SendAppearing();
+            // The renderer lays the page out to the screen after it has appeared (OnAppearing still sees Width -1).
+            MainThread.Current.Enqueue(() => page?.Layout(new Rectangle(Point.Zero, Device.Info.ScaledScreenSize)));
         }
 
         /// <summary>Prints the page that has appeared, if not yet printed.</summary>
