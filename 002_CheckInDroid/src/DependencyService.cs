@@ -31,14 +31,15 @@ namespace CheckIn.Droid
         private CultureInfo _cultureInfo;
 		public bool PlaySuccess()
         {
-            // Each call creates a new player and overwrites the field, so an earlier player is
-            // left unreleased while it plays.
+            // Each call releases the earlier player before it creates the next one.
+            _mediaPlayer?.Release();
             _mediaPlayer = MediaPlayer.Create(Android.App.Application.Context , CheckIn.Droid.Resource.Raw.positive);
             _mediaPlayer.Start();
             return true;
         }
         public bool PlayError()
         {
+            _mediaPlayer?.Release();
             _mediaPlayer = MediaPlayer.Create(Android.App.Application.Context, CheckIn.Droid.Resource.Raw.negative);
             _mediaPlayer.Start();
             return true;
@@ -46,6 +47,7 @@ namespace CheckIn.Droid
 
         public bool PlayFound()
         {
+            _mediaPlayer?.Release();
             _mediaPlayer = MediaPlayer.Create(Android.App.Application.Context, CheckIn.Droid.Resource.Raw.found);
             _mediaPlayer.Start();
             return true;
@@ -118,7 +120,7 @@ namespace CheckIn.Droid
 
         public bool CloseApp() {
 
-            ((Activity)Android.App.Application.Context).FinishAffinity();
+            ((Activity)Forms.Context).FinishAffinity();
             return true;
         }
 

@@ -107,15 +107,16 @@ namespace CheckIn.Droid
             if (_on)
             {
                 PowerManager powerManager = (PowerManager)GetSystemService(Context.PowerService);
-                // Each enable creates a new lock and overwrites the field, so calling it twice
-                // loses the first lock; disable releases only the newest one.
+                // Each enable releases a lock still held before it creates a new one, and disable
+                // clears the field, so only one lock is ever held and none is released twice.
+                wakeLock?.Release();
                 wakeLock = powerManager.NewWakeLock(WakeLockFlags.Full, "CheckInLock");
                 wakeLock.Acquire();
             }
             else
             {
                 if (wakeLock != null)
-                { wakeLock.Release(); }
+                { wakeLock.Release(); wakeLock = null; }
             }
         }
     }

@@ -33,6 +33,11 @@ namespace Android.Media
         public static MediaPlayer Create(Context context, int resId) => new MediaPlayer { resId = resId };
 
         public void Start() => DeviceOutput.WriteLine("SOUND " + Phone.RawName(resId));
+
+        /// <summary>Frees the player; the stand-in holds nothing to free.</summary>
+        public void Release()
+        {
+        }
     }
 }
 
