@@ -110,10 +110,11 @@ namespace CheckIn
         {
             Logger.Debug($"SetOverwatch {_overwatch.EventID}");
             // Deleting by EventID before inserting replaces any stored overwatch for the same
-            // event instead of adding a second row.
+            // event instead of adding a second row; a stored one keeps its ID, so its pending
+            // guests stay with it.
             var result = db.Execute("DELETE FROM EventOverwatch WHERE EventID = ?;", _overwatch.EventID);
             Logger.Debug($"try to delete old one, {result} effected rows");
-            result = db.Insert(_overwatch);
+            result = _overwatch.ID == 0 ? db.Insert(_overwatch) : db.InsertOrReplace(_overwatch);
             Logger.Debug($"Insert Overwatch,{result} effected rows");
         }
 

@@ -249,10 +249,6 @@ namespace CheckIn
             // filled it, because IsScanning is set only when Session.Guests is not null.
             Session.Guests = null;
             InitZXingScanner();
-
-            //Update the online/offline sync state
-            CrossConnectivity.Current.ConnectivityChanged += Current_ConnectivityChanged;
-            CrossConnectivity.Current.ConnectivityTypeChanged += Current_ConnectivityTypeChanged;
         }
 
         protected async override void OnAppearing()
@@ -263,6 +259,11 @@ namespace CheckIn
             // The idle timer is switched off while this page is shown, so the screen stays on
             // during door duty; OnDisappearing switches it back on.
             DependencyService.Get<IDependencyService>().IdleTimerDisable(true);
+
+            //Update the online/offline sync state while shown; OnDisappearing unsubscribes, so a
+            //page left behind is not kept alive by the static connectivity events
+            CrossConnectivity.Current.ConnectivityChanged += Current_ConnectivityChanged;
+            CrossConnectivity.Current.ConnectivityTypeChanged += Current_ConnectivityTypeChanged;
 
             if (Session.Guests != null)
             {
@@ -525,8 +526,8 @@ namespace CheckIn
             //Calculate contingent
 
             int restContigent = Session.SelectedEvent.Contingent - presentSummary.EventPresentSum;
-            // With no ticket contingent the limit is -1, so for any count of zero or more the rest
-            // is negative and the contingent warning fires. For example -1 - 3 = -4.
+            // With no ticket contingent the limit is -1 and the rest negative; such a ticket has
+            // no contingent to reach, so its contingent warning is left out below.
             int restContingentTicket = (bi.TicketContingent.HasValue ? bi.TicketContingent.Value : -1) - presentSummary.TicketPresentSum;
 
             if (restContigent <= 0)
@@ -552,7 +553,7 @@ namespace CheckIn
 
             if (bi.TicketId.HasValue)
             {
-                if (restContingentTicket <= 0)
+                if (bi.TicketContingent.HasValue && restContingentTicket <= 0)
                 {
                     if (!ContingentMessageWarnings.Contains(bi.TicketId.ToString()))
                     {
@@ -882,20 +883,20 @@ namespace CheckIn
                                     }
                                     if (!bi.TicketId.HasValue)
                                     {
+                                        // Without a TicketId there is no counter key: only the
+                                        // counter update and the warnings are left out.
                                         Logger.Warn("TicketId is missing after checkin!");
-                                        // Without a TicketId there is no counter key. The item is
-                                        // skipped before the counter update, the decrement of
-                                        // pendingCount and the database delete, so its local
-                                        // record stays.
-                                        continue;
                                     }
-                                    // Update present counters
-                                    Session.UpdatePresentGuestCount(bi.TicketId.ToString(),
-                                        BarcodeRequest.PresentSummary);
-                                    UpdateStats();
+                                    else
+                                    {
+                                        // Update present counters
+                                        Session.UpdatePresentGuestCount(bi.TicketId.ToString(),
+                                            BarcodeRequest.PresentSummary);
+                                        UpdateStats();
 
-                                    // Check for warnings
-                                    await CheckForWarnings(bi, BarcodeRequest.PresentSummary);
+                                        // Check for warnings
+                                        await CheckForWarnings(bi, BarcodeRequest.PresentSummary);
+                                    }
                                 }
 
                                 // pendingCount counts down to zero; the second argument of the
@@ -1322,6 +1323,9 @@ namespace CheckIn
 
             Logger.Info("Disable IdleLock...");
             DependencyService.Get<IDependencyService>().IdleTimerDisable(false);
+
+            CrossConnectivity.Current.ConnectivityChanged -= Current_ConnectivityChanged;
+            CrossConnectivity.Current.ConnectivityTypeChanged -= Current_ConnectivityTypeChanged;
         }
     }
 }

@@ -15,8 +15,8 @@ namespace CheckIn
     public static DatabaseService dbService;
 
     /// <summary>
-    /// Host fragments matched by substring against the host part of a URL; a host that merely
-    /// contains one of these also passes.
+    /// Allowed host domains: a URL's host (without its port) must be one of these or end with
+    /// "." and one of these.
     /// </summary>
     private static List<string> UrlWhitelist = new List<string>()
     {
@@ -49,7 +49,7 @@ namespace CheckIn
       Logger.Debug(string.Format("verify url {0}", url));
       string[] splitted = url.Split(new char[] { '/', '\\' }, System.StringSplitOptions.RemoveEmptyEntries);
       if (splitted.Length == 2 && splitted[0] == "https:" &&
-          UrlWhitelist.Any(white => splitted[1].Contains(white)) &&
+          UrlWhitelist.Any(white => ("." + splitted[1].Split(':')[0]).EndsWith("." + white, System.StringComparison.Ordinal)) &&
           System.Uri.IsWellFormedUriString(url, System.UriKind.Absolute))
       {
         Logger.Debug("url O.K.");
@@ -102,8 +102,7 @@ namespace CheckIn
     {
       get
       {
-        // Replacing items inside Guests (as MergeGuestlist does) does not set the flag, so cached
-        // counts stay stale until Guests is reassigned; a null guest list throws here.
+        // Assigning Guests or merging into it sets the flag; a null guest list throws here.
         if (guestDataChanged || ticketGuestCount == null)
         {
           guestDataChanged = false;
@@ -217,15 +216,15 @@ namespace CheckIn
     {
       get
       {
-        // Uses the culture's default DateTime format; the minimum value before any sync makes the
-        // filter match everything.
-        return "filter=LastUpdateDate -gt " + Session.GuestlistTimestemp.ToString();
+        // Written in the invariant culture's format, whatever the device's culture; the minimum
+        // value before any sync makes the filter match everything.
+        return "filter=LastUpdateDate -gt " + Session.GuestlistTimestemp.ToString(System.Globalization.CultureInfo.InvariantCulture);
       }
     }
     public static System.DateTime GuestlistTimestemp = System.DateTime.MinValue;
     /// <summary>
     /// Replaces entries with the same UniqueId and appends the rest; cost grows with old × new list
-    /// sizes. An empty or null list is replaced outright, which also marks counts as changed.
+    /// sizes. An empty or null list is replaced outright; either way the counts are marked as changed.
     /// </summary>
     public static void MergeGuestlist(List<Models.BarcodeItem> _updatedList)
     {
@@ -249,6 +248,7 @@ namespace CheckIn
         if (needsAdd)
           Session.Guests.Add(item);
       }
+      guestDataChanged = true;
     }
 
     /// <summary>

@@ -117,9 +117,9 @@ namespace CheckIn
           // checked by me
           Stats.Add(guestVM.CheckedByMe);
 
-          // Bars are scaled to the page width less a 20 unit margin; Width is not yet laid out on
-          // the first appearance it may be -1.
-          int maxWidth = (int)Width - 20;
+          // Bars are scaled to the page width less a 20 unit margin; before the page is laid out
+          // (Width -1 on the first appearance) the width of the main page that holds it is used.
+          int maxWidth = (int)(Width > 0 ? Width : Application.Current.MainPage.Width) - 20;
           Charts.Clear();
           foreach (Statistic statistic in guestVM.Statistics)
           {
@@ -137,15 +137,15 @@ namespace CheckIn
             }
 
             // The larger of guests and contingent maps to full width, e.g. 50 guests, 40
-            // contingent, 30 attendant, width 300 gives 300, 240, 180. Integer division truncates,
-            // and a zero contingent in the else branch throws.
+            // contingent, 30 attendant, width 300 gives 300, 240, 180. Integer division truncates;
+            // with no guests and no contingent nothing is scaled.
             if (statistic.Guests > statistic.Contingent)
             {
               statistic.Attendant = statistic.Attendant * maxWidth / statistic.Guests;
               statistic.Contingent = statistic.Contingent * maxWidth / statistic.Guests;
               statistic.Guests = maxWidth;
             }
-            else
+            else if (statistic.Contingent > 0)
             {
               statistic.Attendant = statistic.Attendant * maxWidth / statistic.Contingent;
               statistic.Guests = statistic.Guests * maxWidth / statistic.Contingent;

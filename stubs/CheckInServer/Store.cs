@@ -155,8 +155,8 @@ namespace CheckInServer
         }
 
         /// <summary>
-        /// The login's guests changed since the filter's date (as the app wrote it with
-        /// DateTime.ToString(); whole seconds, inclusive), paged; 304 when none changed.
+        /// The login's guests changed since the filter's date (in the invariant culture's general
+        /// format, as the app writes it; whole seconds, inclusive), paged; 304 when none changed.
         /// </summary>
         public object Guests(Station st, string filter, int skip, int take)
         {
@@ -173,8 +173,7 @@ namespace CheckInServer
 
         private static bool ParseDate(string s, out DateTime d)
         {
-            return DateTime.TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.None, out d)
-                || DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out d);
+            return DateTime.TryParseExact(s, "G", CultureInfo.InvariantCulture, DateTimeStyles.None, out d);
         }
 
         /// <summary>

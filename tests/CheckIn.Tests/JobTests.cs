@@ -225,11 +225,12 @@ namespace CheckIn.Tests
         [Fact]
         public void J08_StatisticsCountAndRefresh()
         {
-            // on a French device the names the server has no French for fall back to German
+            // on a French device the names the server has no French for fall back to German; a ticket with no guests and no contingent has a bar too
+            d.Logins[0].Tickets.Add(new Ticket { Id = 9, Name = new Dictionary<string, string> { ["de"] = "Balkon" } });
             var o = d.RunIn("fr-CH", d.Gala, "scan G1009", "tap menuStatistic", "tap menuRefresh");
             Assert.Contains("== StatisticPage \"Statistik\"", o);
             Assert.Contains("Row 0: Zugesagt | 3\nRow 1: Abgesagt | 1\nRow 2: Ohne Antwort | 3\nRow 3: Vertreten | 0\nRow 4: Anwesend | 2\n", o);
-            Assert.Contains("Row 6: Von mir eingecheckt | 1\nRow 0: Parkett | 1/4/2\nRow 1: Loge | 1/4/2\n", o);
+            Assert.Contains("Row 6: Von mir eingecheckt | 1\nRow 0: Parkett | 1/4/2\nRow 1: Loge | 1/4/2\nRow 2: Balkon | 0/0/0 !\n", o);
             Assert.Equal(2, o.Split("TOAST Aktualisiert").Length - 1);
         }
 
@@ -278,7 +279,7 @@ namespace CheckIn.Tests
             o = d.Run("tap BackButton", d.Gala, "ok", "tap ClearErrorButton", "yes", d.Db);
             Assert.StartsWith("== UnsyncDataSummary \"\"\nImage: sync_pending.png\nImage: logo2.png\nLabel: Diese Veranstaltungen haben nicht übertragene Check-ins:\nRow 0: Sommergala  | (EVGALA001) |", o);
             Assert.Contains(" | 2\n", o);
-            Assert.Contains("Row 0: Anna Abel | G1001 | Barcode bereits eingecheckt am 01.06.2025 19:00 (Eingang Süd).\n", o);
+            Assert.Contains("Row 0: Anna Abel | G1001 | Gast bereits anwesend seit 01.06.2025 19:00 (Eingang Süd).\n", o);
             Assert.Contains("Row 0: Ida Imhof | G1009 | sync_success.png | state_present.png\n", o);
             Assert.EndsWith("DB [] []\n", o);
         }

@@ -42,6 +42,9 @@ namespace CheckIn.Tests
             Assert.Equal(new[] { "EVT000001", "EVT000002" }, overwatches.ConvertAll(o => o.EventID));
             Assert.All(overwatches, o => Assert.True(o.PendingSynchronisations));
             Assert.Equal(2, DatabaseManager.Instance.GetPendingAmountOfEvent(overwatches[0]));
+            // storing a kept overwatch again leaves its pending rows with it
+            DatabaseManager.Instance.SetOverwatch(overwatches[0]);
+            Assert.Equal(2, DatabaseManager.Instance.GetPendingAmountOfEvent(DatabaseManager.Instance.GetOverwatchByID("EVT000001")));
 
             Session.SelectedEvent = new Event { UniqueId = "EVT000001", Name = "Gala (EVT000001)" };
             Assert.True(service.DB_RequestPendingGuests());
@@ -85,6 +88,8 @@ namespace CheckIn.Tests
             // merging replaces by UniqueId and appends new guests
             Session.MergeGuestlist(new List<BarcodeItem> { Guest("G2", 1, EnumAttendanceState.Present), Guest("G5", 2) });
             Assert.Equal(5, Session.Guests.Count);
+            Assert.Equal(5, Session.TicketGuestCount["Event"]);
+            Assert.Equal(2, Session.TicketGuestCount["2"]);
             Assert.Equal(EnumAttendanceState.Present, Session.Guests[1].AttendanceState);
             Session.RecalculatePresentGuestCountAll();
             Assert.Equal(2, Session.PresentGuestCount["1"]);
@@ -96,6 +101,7 @@ namespace CheckIn.Tests
         [InlineData("http://checkin.events-portal.example", false)]
         [InlineData("https://checkin.events-portal.example/api", false)]
         [InlineData("https://checkin.example.org", false)]
+        [InlineData("https://checkin.events-portal.example.org", false)]
         public void UrlMustBeHttpsToAWhitelistedHost(string url, bool valid)
         {
             Assert.Equal(valid, Services.IsUrlValid(url));

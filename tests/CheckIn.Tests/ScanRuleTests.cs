@@ -36,8 +36,8 @@ namespace CheckIn.Tests
         [InlineData("forum", "S2003", "ALERT Warnung: Die Anmeldung wurde storniert. [OK]", "Row 0: Lars Lang | S2003 | sync_success.png | state_present_with_warning.png")]
         [InlineData("forum", "S2006", "ALERT Warnung: Gast steht auf der Warteliste. [OK]", "Row 0: Olga Ott | S2006 |")]
         [InlineData("forum", "S2004", "SOUND negative", "ALERT Fehler: Gast gehört zu einer anderen Veranstaltung: Forum Tag 2 (EVFORUM02) [OK]")]
-        [InlineData("gala", "G1002", "SOUND negative", "ALERT Warnung: Gast bereits anwesend seit ", " (Eingang Nord). [OK]")]
-        [InlineData("gala", "G1009 X0000 G1009", "SOUND negative", "ALERT Warnung: Gast bereits anwesend seit ", " ({host}). [OK]", "Row 0: Ida Imhof | G1009 | sync_success.png")]
+        [InlineData("gala", "G1002", "SOUND negative", "ALERT Warnung: Barcode bereits eingecheckt am ", " (Eingang Nord). [OK]")]
+        [InlineData("gala", "G1009 X0000 G1009", "SOUND negative", "ALERT Warnung: Barcode bereits eingecheckt am ", " ({host}). [OK]", "Row 0: Ida Imhof | G1009 | sync_success.png")]
         [InlineData("gala", "X0000", "SOUND negative", "ALERT Warnung: Barcode nicht in der Gästeliste. [OK]")]
         [InlineData("gala", "https://tickets.example/t/G1009", "SOUND positive", "Row 0: Ida Imhof | G1009 | sync_success.png | state_present.png")]
         public void OfflineCheckInAdmitsByOrderStateEventAndList(string login, string scans, params string[] expected)
@@ -55,7 +55,7 @@ namespace CheckIn.Tests
         [InlineData("G1008", "", "ALERT Warnung: Gast ist nicht (mehr) in der Gästeliste. [OK]", "Row 0: Hans Hahn | G1008 | sync_conflict.png", "DB [] []")]
         [InlineData("G1009", "gone", "ALERT Warnung: Gast ist nicht (mehr) in der Gästeliste. [OK]", "G1009 | sync_conflict.png", "DB [] []")]
         [InlineData("G1009", "canceled", "ALERT Warnung: Gast ist nicht zugelassen: canceled [OK]", "G1009 | sync_conflict.png", "DB [] []")]
-        [InlineData("G1009", "elsewhere", "ALERT Warnung: Gast bereits anwesend seit ", " (Eingang Süd). [OK]", "G1009 | sync_conflict.png", "DB [] []")]
+        [InlineData("G1009", "elsewhere", "ALERT Warnung: Barcode bereits eingecheckt am ", " (Eingang Süd). [OK]", "G1009 | sync_conflict.png", "DB [] []")]
         [InlineData("G1009", "noevent", "Row 0: ***** | G1009 | sync_error.png", "DB [G1009] [EVGALA001]")]
         public void OnlineCheckInHandlesEachAnswer(string code, string change, params string[] expected)
         {
@@ -93,7 +93,7 @@ namespace CheckIn.Tests
 
         /// <summary>RestorePendingGuests: check-ins kept in the SQLite file, restored on entering their event.</summary>
         [Theory]
-        [InlineData("Sommergala (EVGALA001)", "G1009 G1008 G1002 G1003 X0000", "Row 0: Bernd Berg | G1002 | Barcode bereits eingecheckt am 01.06.2025 18:30 (Eingang Nord).",
+        [InlineData("Sommergala (EVGALA001)", "G1009 G1008 G1002 G1003 X0000", "Row 0: Bernd Berg | G1002 | Gast bereits anwesend seit 01.06.2025 18:30 (Eingang Nord).",
             "Row 1: Clara Christ | G1003 |", "Row 2: ***** | X0000 | Gast ist nicht (mehr) in der Gästeliste.",
             "ALERT Fehler: Einige Check-ins konnten nicht übertragen werden. [OK]", "G1008 | sync_conflict.png | state_present.png\nRow 1: ***** | G1009 | sync_success.png | state_present.png\n",
             "DB [G1002, G1003, X0000] [EVGALA001]")]

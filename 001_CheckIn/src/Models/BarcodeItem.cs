@@ -16,7 +16,7 @@ namespace CheckIn.Models
         {
             get
             {
-                var msg = UiResources.Resync_StatusAlreadyThere;
+                var msg = UiResources.ScanPage_Message_BarcodeAlreadyChecked;
                 // Without both a check-in time and a non-blank station, the no-data message is
                 // used and no placeholders are filled.
                 if (!CheckInDate.HasValue || string.IsNullOrWhiteSpace(Station))
@@ -36,7 +36,7 @@ namespace CheckIn.Models
         {
             get
             {
-                var msg = UiResources.ScanPage_Message_BarcodeAlreadyChecked;
+                var msg = UiResources.Resync_StatusAlreadyThere;
                 if (!CheckInDate.HasValue || string.IsNullOrWhiteSpace(Station))
                     msg = UiResources.ScanPage_Message_BarcodeAlreadyChecked_NoData;
                 else
