@@ -1,4 +1,4 @@
-// Stands in for the event server's check-in API (/api/ci) that 001_CheckIn's ApiService calls:
+// Stands in for the event server's check-in API (/api/ci) that CheckIn's ApiService calls:
 // HTTPS on 127.0.0.1 with the certificate stubs/setup.sh makes, routes written from ApiService.
 using System.Net;
 

@@ -15,7 +15,7 @@ using Xunit;
 namespace CheckIn.Tests
 {
     /// <summary>
-    /// The device of stubs/Android running 002_CheckInDroid's MainActivity, against a server stand-in on its own port.
+    /// The device of stubs/Android running CheckIn.Droid's MainActivity, against a server stand-in on its own port.
     /// Steps are input lines, or actions run between two lines (the app has settled then).
     /// </summary>
     public abstract class TestDevice : IDisposable
