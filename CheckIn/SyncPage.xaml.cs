@@ -49,12 +49,12 @@ namespace CheckIn
     protected async override void OnAppearing()
     {
       base.OnAppearing();
-      await GetStatsAsync();
+      await GetStationsAsync();
     }
 
     private async void menuRefresh_Clicked(Object sender, EventArgs e)
     {
-      await GetStatsAsync();
+      await GetStationsAsync();
     }
 
     private async Task<object> LaunchScanPageAsync()
@@ -66,7 +66,7 @@ namespace CheckIn
     /// <summary>
     /// Unlike the statistics page this returns true even when the server gives no list.
     /// </summary>
-    private async Task<object> GetStatsAsync()
+    private async Task<object> GetStationsAsync()
     {
       try
       {
