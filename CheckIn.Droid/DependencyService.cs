@@ -55,10 +55,7 @@ namespace CheckIn.Droid
 
         public bool ShowToast(string message)
         {
-            Toast toast;
-
-            toast = Toast.MakeText(Android.App.Application.Context, message, ToastLength.Short);
-            toast.Show();
+            Toast.MakeText(Android.App.Application.Context, message, ToastLength.Short).Show();
 
             return true;
         }
